@@ -25,7 +25,7 @@ internal static class SetupText {
     ["La aplicación sigue abierta. No se ha instalado la actualización."] = "The application is still open. The update has not been installed.",
     ["Ya hay una instalación o actualización en curso."] = "Another installation or update is already running.",
     ["Cierra la aplicación antes de instalar o actualizar."] = "Close the application before installing or updating.",
-    ["Cierra iDrive7-8 APPs u ONH MGU antes de actualizar. No cierres una operación en curso."] = "Close iDrive7-8 APPs or ONH MGU before updating. Do not interrupt an ongoing operation.",
+    ["Cierra iDrive7-8 APPs u SELLEVIA MGU antes de actualizar. No cierres una operación en curso."] = "Close iDrive7-8 APPs or SELLEVIA MGU before updating. Do not interrupt an ongoing operation.",
     ["Verificando los archivos de la aplicación…"] = "Verifying application files…",
     ["Instalación completada. Se han creado los accesos directos del escritorio y de Inicio."] = "Installation complete. Desktop and Start menu shortcuts have been created.",
     ["Este instalador no contiene la aplicación."] = "This installer does not contain the application.",
