@@ -69,7 +69,7 @@ public class JobTests
     [Fact]
     public void WindowTextsFollowTheChosenLanguage()
     {
-        _=typeof(InProcess).TypeHandle;
+        InProcess.Clean();
         var saved=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"MguSsh","language-v2.txt");
         Directory.CreateDirectory(Path.GetDirectoryName(saved)!);
         try
@@ -78,13 +78,13 @@ public class JobTests
             using(var window=new SetupWindow())Assert.Contains(Texts(window),text=>text=="Install / update");
             SetupText.Initialize(new[]{"--language","ES"});
             using(var window=new SetupWindow())Assert.Contains(Texts(window),text=>text=="Instalar / actualizar");
-            File.WriteAllText(saved,"en");
+            File.WriteAllText(saved,"es");
             SetupText.Initialize(new string[0]);
             using(var window=new SetupWindow())
             {
-                Assert.Contains(Texts(window),text=>text=="Applications for your BMW, from Windows.");
-                Controls(window).OfType<ComboBox>().Single().SelectedIndex=0;
-                Assert.Contains(Texts(window),text=>text.StartsWith("Se instalará para tu cuenta",StringComparison.Ordinal));
+                Assert.Contains(Texts(window),text=>text=="Aplicaciones para tu BMW, desde Windows.");
+                Controls(window).OfType<ComboBox>().Single().SelectedIndex=1;
+                Assert.Contains(Texts(window),text=>text.StartsWith("Installs for your Windows account",StringComparison.Ordinal));
             }
         }
         finally{File.Delete(saved);SetupText.SetLanguage("ES");}
@@ -113,7 +113,7 @@ public class JobTests
     [Fact]
     public async Task RuntimeCheckFindsTheRegisteredRuntimeWithoutDownloading()
     {
-        _=typeof(InProcess).TypeHandle;
+        InProcess.Clean();
         var reports=new List<string>();
         await RuntimeBootstrap.EnsureAsync(reports.Add);
         Assert.Equal(new[]{"Microsoft .NET Desktop Runtime 10 x64: disponible."},reports);
@@ -122,11 +122,11 @@ public class JobTests
     [Fact]
     public void OneRunAtATime()
     {
-        _=typeof(InProcess).TypeHandle;
+        InProcess.Clean();
         using var held=new ManualResetEventSlim();using var done=new ManualResetEventSlim();
         var holder=new Thread(()=>{using var mutex=new Mutex(false,@"Local\SELLEVIA.MGU.Setup");mutex.WaitOne();held.Set();done.Wait();mutex.ReleaseMutex();});
         holder.Start();held.Wait();
-        try{Assert.Equal(1,typeof(SetupWindow).Assembly.EntryPoint!.Invoke(null,new object[]{new[]{"--silent"}}));}
+        try{Assert.Equal(1,typeof(SetupWindow).Assembly.EntryPoint!.Invoke(null,new object[]{new[]{"--silent"}}));Assert.False(Directory.Exists(InstallEngine.InstallDirectory));}
         finally{done.Set();holder.Join();}
     }
 

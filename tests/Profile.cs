@@ -62,7 +62,7 @@ internal static class InProcess
         Profile.RegisterRuntime(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH")!);
     }
 
-    /// <summary>Removes what an earlier install in this process left.</summary>
+    /// <summary>Removes what an earlier install in this process left; each in-process test calls it first, so the set-up above has run.</summary>
     internal static void Clean()
     {
         if(Directory.Exists(InstallEngine.InstallDirectory))Directory.Delete(InstallEngine.InstallDirectory,true);

@@ -38,7 +38,7 @@ public class RuleTests
     [Fact]
     public void InstallKeepsAFolderWithoutMarkerAndRefusesWhileTheAppRuns()
     {
-        _=typeof(InProcess).TypeHandle;InProcess.Clean();
+        InProcess.Clean();
         var kept=Path.Combine(InstallEngine.InstallDirectory,"kept.txt");
         Directory.CreateDirectory(InstallEngine.InstallDirectory);File.WriteAllText(kept,"kept");
         Assert.Throws<IOException>(()=>InstallEngine.Install());
