@@ -13,7 +13,7 @@ namespace IDriveApps.Setup.Tests;
 internal sealed class Profile : IDisposable
 {
     internal static readonly string Output=AppDomain.CurrentDomain.BaseDirectory;
-    internal readonly string Home=Directory.CreateDirectory(Path.Combine(Path.GetTempPath(),"idrive-setup-tests",Guid.NewGuid().ToString("N"))).FullName;
+    internal readonly string Home=Directory.CreateDirectory(Temporary()).FullName;
     internal string Registry=>Path.Combine(Home,"machine-registry");
     internal string InstallDirectory=>Path.Combine(Home,".local","share","Programs","SELLEVIA","MGU");
     internal string Desktop=>Path.Combine(Home,"Desktop",InstallEngine.Product+".lnk");
@@ -22,7 +22,7 @@ internal sealed class Profile : IDisposable
     public void Dispose()=>Directory.Delete(Home,true);
 
     /// <summary>The README's step that registers the runtime stand-in in the given machine registry.</summary>
-    internal static void RegisterRuntime(string registry)=>Assert.Equal(0,Run("bash",new[]{Path.GetFullPath(Path.Combine(Output,"../../../../stubs/dotnet/register.sh"))},registry,Output));
+    internal static void RegisterRuntime(string registry)=>Assert.Equal(0,Run("bash",new[]{Path.GetFullPath(Path.Combine(Output,"../../../../stubs/dotnet/register.sh"))},registry,null));
 
     internal int Setup(params string[] args)=>Run("mono",args.Prepend(Path.Combine(Output,"Setup.exe")),Registry,Home);
     internal int Launch(params string[] args)=>Run("mono",args.Prepend(Path.Combine(Output,"Setup.exe")).Prepend(Path.Combine(Output,"WindowsShell.exe")),Registry,Home);
@@ -34,12 +34,15 @@ internal sealed class Profile : IDisposable
         return File.Exists(values)?XDocument.Load(values).Root!.Elements("value").SingleOrDefault(value=>(string)value.Attribute("name")==name)?.Value:null;
     }
 
-    /// <summary>Starts a process (the working directory takes the relative Start menu folder) and waits for it.</summary>
-    private static int Run(string file,IEnumerable<string> args,string registry,string directory)
+    /// <summary>A fresh path under the tests' own temporary folder.</summary>
+    internal static string Temporary()=>Path.Combine(Path.GetTempPath(),"idrive-setup-tests",Guid.NewGuid().ToString("N"));
+
+    /// <summary>Starts a process and waits for it; a given home is also its working directory, which takes the relative Start menu folder.</summary>
+    private static int Run(string file,IEnumerable<string> args,string registry,string? home)
     {
-        var start=new ProcessStartInfo(file,string.Join(" ",args.Select(arg=>"\""+arg+"\""))){UseShellExecute=false,WorkingDirectory=directory};
+        var start=new ProcessStartInfo(file,string.Join(" ",args.Select(arg=>"\""+arg+"\""))){UseShellExecute=false,WorkingDirectory=home??Output};
         start.EnvironmentVariables["MONO_REGISTRY_PATH"]=registry;
-        if(directory!=Output)start.EnvironmentVariables["HOME"]=directory;
+        if(home is not null)start.EnvironmentVariables["HOME"]=home;
         using var process=Process.Start(start)!;
         if(!process.WaitForExit(120_000)){process.Kill();throw new TimeoutException(file+" "+start.Arguments);}
         return process.ExitCode;

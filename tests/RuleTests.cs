@@ -9,7 +9,7 @@ public class RuleTests
     [Fact]
     public void EmbeddedPayloadValidatesAndAFileOutsideTheManifestOrAMalformedLineIsRefused()
     {
-        var directory=Path.Combine(Path.GetTempPath(),"idrive-setup-tests",Guid.NewGuid().ToString("N"));
+        var directory=Profile.Temporary();
         try
         {
             using(var payload=typeof(InstallEngine).Assembly.GetManifestResourceStream("iDriveApps.Payload.zip")!)InstallEngine.ExtractValidated(payload,directory);
@@ -28,9 +28,7 @@ public class RuleTests
         Assert.Equal("El paquete contiene una ruta no válida o duplicada.",Refused(zip=>{zip.CreateEntry("app.exe");zip.CreateEntry("APP.exe");}));
         Assert.Equal("El paquete contiene una ruta no válida o duplicada.",Refused(zip=>zip.CreateEntry("link").ExternalAttributes=unchecked((int)0xA1FF0000)));
         // The declared size in the central directory (offset 24 of its record) is raised past 512 MiB.
-        using var oversized=new MemoryStream();
-        using(var zip=new ZipArchive(oversized,ZipArchiveMode.Create,true))zip.CreateEntry("big.bin");
-        var bytes=oversized.ToArray();var central=Enumerable.Range(0,bytes.Length-4).First(i=>BitConverter.ToUInt32(bytes,i)==0x02014b50);
+        var bytes=Zip(zip=>zip.CreateEntry("big.bin"));var central=Enumerable.Range(0,bytes.Length-4).First(i=>BitConverter.ToUInt32(bytes,i)==0x02014b50);
         BitConverter.GetBytes(512u*1024*1024+1).CopyTo(bytes,central+24);
         Assert.Equal("El contenido del instalador supera el tamaño permitido.",Refused(new MemoryStream(bytes)));
     }
@@ -79,16 +77,18 @@ public class RuleTests
         Assert.False(RuntimeBootstrap.AllowedDownload(new Uri("https://user@builds.dotnet.microsoft.com/runtime.exe")));
     }
 
-    private static string Refused(Action<ZipArchive> write)
+    private static byte[] Zip(Action<ZipArchive> write)
     {
-        var stream=new MemoryStream();
+        using var stream=new MemoryStream();
         using(var zip=new ZipArchive(stream,ZipArchiveMode.Create,true))write(zip);
-        stream.Position=0;return Refused(stream);
+        return stream.ToArray();
     }
+
+    private static string Refused(Action<ZipArchive> write)=>Refused(new MemoryStream(Zip(write)));
 
     private static string Refused(Stream zip)
     {
-        var directory=Path.Combine(Path.GetTempPath(),"idrive-setup-tests",Guid.NewGuid().ToString("N"));
+        var directory=Profile.Temporary();
         try{return Assert.Throws<IOException>(()=>InstallEngine.ExtractValidated(zip,directory)).Message;}
         finally{Directory.Delete(directory,true);}
     }
