@@ -12,8 +12,8 @@ internal static class Program
         try { SetupText.Initialize(args); } catch (ArgumentException) { return 1; }
         var testIndex=Array.IndexOf(args,"--self-test");
         // Self-test writes its result or the full exception text as JSON to the path that follows
-        // the flag; a missing path returns 1 without writing anything.
-        if(testIndex>=0){if(testIndex+1>=args.Length)return 1;try{File.WriteAllText(args[testIndex+1],JsonSerializer.Serialize(InstallEngine.SelfTest()));return 0;}catch(Exception ex){File.WriteAllText(args[testIndex+1],JsonSerializer.Serialize(new{Error=ex.ToString()}));return 1;}}
+        // the flag; a missing or unwritable path returns 1 without writing anything.
+        if(testIndex>=0){if(testIndex+1>=args.Length)return 1;try{File.WriteAllText(args[testIndex+1],JsonSerializer.Serialize(InstallEngine.SelfTest()));return 0;}catch(Exception ex){try{File.WriteAllText(args[testIndex+1],JsonSerializer.Serialize(new{Error=ex.ToString()}));}catch(Exception){}return 1;}}
         var silent=args.Any(v=>v.Equals("--silent",StringComparison.OrdinalIgnoreCase)||v.Equals("/VERYSILENT",StringComparison.OrdinalIgnoreCase));
         var worker=args.Contains("--uninstall-worker");
         var uninstall=worker||args.Contains("--uninstall");
@@ -66,8 +66,9 @@ internal static class Program
         var yes=new System.Windows.Forms.Button{Text=SetupText.T("Sí"),DialogResult=System.Windows.Forms.DialogResult.Yes,Location=new System.Drawing.Point(316,106),Size=new System.Drawing.Size(100,32)};
         var no=new System.Windows.Forms.Button{Text=SetupText.T("No"),DialogResult=System.Windows.Forms.DialogResult.No,Location=new System.Drawing.Point(428,106),Size=new System.Drawing.Size(100,32)};
         form.Controls.AddRange(new System.Windows.Forms.Control[]{yes,no});
-        // Enter and Escape both choose No, so removal needs an explicit click on Yes.
-        form.AcceptButton=no;form.CancelButton=no;
+        // Enter and Escape both choose No, so removal needs an explicit click on Yes; No also takes
+        // the first focus, as a focused button takes Enter before the accept button.
+        form.AcceptButton=no;form.CancelButton=no;form.ActiveControl=no;
         return form.ShowDialog()==System.Windows.Forms.DialogResult.Yes;
     }
 

@@ -64,6 +64,14 @@ public class JobTests
         Assert.Equal(0,profile.Launch("--silent"));
         Assert.Equal(0,profile.Setup("--uninstall-worker","--wait-parent",Profile.Ended(),"--silent"));
         Assert.False(Directory.Exists(profile.InstallDirectory));
+        // Enter pressed at once in the confirmation, handed to the focused control as the message
+        // loop hands it on, chooses No; a dialog that stays open is closed on the next tick.
+        Form? shown=null;
+        using var enter=new System.Windows.Forms.Timer{Interval=200};
+        enter.Tick+=(_,_)=>{if(shown is not null){shown.Close();return;}shown=Application.OpenForms.Cast<Form>().FirstOrDefault();var key=Message.Create(shown?.ActiveControl?.Handle??IntPtr.Zero,0x100,(IntPtr)Keys.Enter,IntPtr.Zero);shown?.ActiveControl?.PreProcessMessage(ref key);};
+        enter.Start();
+        Assert.False((bool)typeof(Program).GetMethod("ConfirmUninstall",System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Static)!.Invoke(null,null)!);
+        Assert.Equal(DialogResult.No,shown!.DialogResult);
     }
 
     [Fact]
