@@ -246,10 +246,10 @@ internal static class InstallEngine
 
     internal static object SelfTest()
     {
-        var previousRoot=Path.GetFullPath(Path.Combine(Path.GetTempPath(),"iDrive7-8-APPs-Setup-Tests"))+Path.DirectorySeparatorChar;
+        var sharedRoot=Path.GetFullPath(Path.Combine(Path.GetTempPath(),"iDrive7-8-APPs-Setup-Tests"))+Path.DirectorySeparatorChar;
         // All paths, the registry key and the shortcut folders are redirected under a fresh temp
         // folder while testRoot is set. ApplicationRunning also returns false then.
-        testRoot=Path.Combine(previousRoot,Guid.NewGuid().ToString("N"));
+        testRoot=Path.Combine(sharedRoot,Guid.NewGuid().ToString("N"));
         // Captured while testRoot is set, because RegistryPath switches back to the real uninstall
         // key once testRoot is cleared in finally.
         var registrationPath=RegistryPath;
@@ -257,9 +257,9 @@ internal static class InstallEngine
         try
         {
             Directory.CreateDirectory(testRoot);
-            var staleData=Path.Combine(testRoot,"UserData","MguSsh","backup.json");
+            var userData=Path.Combine(testRoot,"UserData","MguSsh","backup.json");
             // This file sits outside the install folder and must survive uninstall unchanged.
-            Directory.CreateDirectory(Path.GetDirectoryName(staleData)!);File.WriteAllText(staleData,"preserve-synthetic-data");
+            Directory.CreateDirectory(Path.GetDirectoryName(userData)!);File.WriteAllText(userData,"preserve-synthetic-data");
             Directory.CreateDirectory(InstallDirectory);
             File.WriteAllText(Path.Combine(InstallDirectory,Marker),"0.5.0");
             File.WriteAllText(Path.Combine(InstallDirectory,"SELLEVIA MGU.exe"),"old-synthetic-application");
@@ -277,7 +277,7 @@ internal static class InstallEngine
             _=RuntimeBootstrap.Source();
             SetupText.SetLanguage("EN");if(SetupText.T("Instalar / actualizar")!="Install / update"||SetupText.T("Sí")!="Yes")throw new IOException("English installer test failed.");
             SetupText.SetLanguage("ES");if(SetupText.T("Instalar / actualizar")!="Instalar / actualizar"||SetupText.T("Sí")!="Sí")throw new IOException("Spanish installer test failed.");
-            Uninstall();if(Directory.Exists(InstallDirectory)||File.ReadAllText(staleData)!="preserve-synthetic-data")throw new IOException("Uninstall/data preservation test failed.");
+            Uninstall();if(Directory.Exists(InstallDirectory)||File.ReadAllText(userData)!="preserve-synthetic-data")throw new IOException("Uninstall/data preservation test failed.");
             using(var key=Registry.CurrentUser.OpenSubKey(registrationPath))if(key is not null)throw new IOException("Uninstall registration test failed.");
             return new{ManifestExact=true,CompleteUpgrade=true,StaleCleared=true,NoDuplicate=true,ShortcutsLifecycle=true,Registration=true,Update=true,Repair=true,LanguageCoverage=true,ApiChecksum=true,LatestRuntime=true,GuidedInstall=true,RuntimeBootstrap=RuntimeBootstrap.IsInstalled(),Rollback=true,Downgrade=false,Corruption=false,Uninstall=true,Traversal=false};
         }
@@ -285,7 +285,7 @@ internal static class InstallEngine
         {
             Registry.CurrentUser.DeleteSubKeyTree(registrationPath,throwOnMissingSubKey:false);
             // The tree is deleted only when testRoot is still under the shared temp test folder.
-            if(testRoot.StartsWith(previousRoot,StringComparison.OrdinalIgnoreCase)&&Directory.Exists(testRoot))Directory.Delete(testRoot,true);
+            if(testRoot.StartsWith(sharedRoot,StringComparison.OrdinalIgnoreCase)&&Directory.Exists(testRoot))Directory.Delete(testRoot,true);
             testRoot=null;failNextCommit=false;SetupText.SetLanguage(previousLanguage);
         }
     }

@@ -28,7 +28,7 @@ internal static class Program
                 // GetProcessById throws ArgumentException when the process has already exited,
                 // which counts as success; only a process still alive after 60 seconds stops the
                 // update.
-                try{using var exited=System.Diagnostics.Process.GetProcessById(parent);if(!exited.WaitForExit(60_000))throw new IOException("La aplicación sigue abierta. No se ha instalado la actualización.");}
+                try{using var parentProcess=System.Diagnostics.Process.GetProcessById(parent);if(!parentProcess.WaitForExit(60_000))throw new IOException("La aplicación sigue abierta. No se ha instalado la actualización.");}
                 catch(ArgumentException){}
             }
             // Named in the Local namespace, so only one setup run per session can install, update
