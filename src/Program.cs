@@ -74,7 +74,7 @@ internal static class Program
 
     internal static void StartApplication()
     {
-        var start=new System.Diagnostics.ProcessStartInfo(Path.Combine(InstallEngine.InstallDirectory,"iDrive7-8 APPs.exe")){UseShellExecute=false,WorkingDirectory=InstallEngine.InstallDirectory};
+        var start=new System.Diagnostics.ProcessStartInfo(Path.Combine(InstallEngine.InstallDirectory,InstallEngine.Executable)){UseShellExecute=false,WorkingDirectory=InstallEngine.InstallDirectory};
         using var process=System.Diagnostics.Process.Start(start);
     }
 }
@@ -109,7 +109,7 @@ internal sealed class SetupWindow : System.Windows.Forms.Form
 
     internal SetupWindow()
     {
-        Text="iDrive7-8 APPs — 0.6.1";
+        Text="iDrive7-8 APPs — "+InstallEngine.Version;
         ClientSize=new System.Drawing.Size(680,390);
         FormBorderStyle=System.Windows.Forms.FormBorderStyle.FixedDialog;
         StartPosition=System.Windows.Forms.FormStartPosition.CenterScreen;

@@ -57,7 +57,7 @@ internal static class RuntimeBootstrap {
       // Redirects are followed by hand so that every Location is re-checked against
       // AllowedDownload before it is fetched. Relative locations resolve against the current URI.
       // If four hops all redirect, response stays null.
-      var uri = new Uri(source.Url); HttpResponseMessage? response = null; for (int redirect = 0; redirect < 4; redirect++) { if (!AllowedDownload(uri)) throw new IOException("El destino de descarga no pertenece a Microsoft HTTPS."); response = await http.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, deadline.Token); var code = (int)response.StatusCode; if (code is < 300 or >= 400 || response.Headers.Location is not { } location) break; response.Dispose(); response = null; uri = new Uri(uri, location); }
+      var uri = new Uri(source.Url); HttpResponseMessage? response = null; for (int redirect = 0; redirect < 4; redirect++) { if (!AllowedDownload(uri)) throw new IOException("El destino de descarga no pertenece a Microsoft HTTPS."); response = await http.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, deadline.Token); if ((int)response.StatusCode is < 300 or >= 400 || response.Headers.Location is not { } location) break; response.Dispose(); response = null; uri = new Uri(uri, location); }
       // The 150 MiB cap is applied twice. The declared Content-Length is checked up front, and the
       // running byte count is checked during the copy, because the length header can be absent or
       // wrong.
